@@ -1,0 +1,67 @@
+using System.IO;
+using iTextSharp.text.pdf;
+using Xunit;
+
+namespace Pd4mlNet.Cmd.Tests;
+
+public class ConversionTests
+{
+    private const string TwoParagraphs = "<html><head><title>Two</title></head><body><p>First paragraph.</p><p>Second paragraph.</p></body></html>";
+
+    [Fact]
+    public void ConvertsHtmlToPdfWithPageSizeOrientationAndInfo()
+    {
+        var dir = Cmd.Folder(("in.html", TwoParagraphs));
+        var (code, output, _) = Cmd.Run(dir, "in.html", "800", "A4", "-orientation", "LANDSCAPE", "-insets", "10,10,10,10,mm",
+            "-author", "Ann", "-printpagenum", "-printauthor", "-printtitle", "-out", "out.pdf");
+        Assert.Equal(0, code);
+        Assert.Equal(new[] { "1", "Ann", "Two" }, output.TrimEnd().Split('\n'));
+        var reader = new PdfReader(Path.Combine(dir, "out.pdf"));
+        Assert.Equal((842f, 595f), (reader.GetPageSize(1).Width, reader.GetPageSize(1).Height));
+        Assert.Contains("First paragraph.", Cmd.PageText(reader, 1));
+        Assert.Contains("Second paragraph.", Cmd.PageText(reader, 1));
+    }
+
+    [Fact]
+    public void PixelFormatTitleOverrideAndStandardOutput()
+    {
+        var dir = Cmd.Folder(("a#b.html", TwoParagraphs));
+        var (code, output, _) = Cmd.Run(dir, "a#b.html", "800", "600x800", "-title", "T", "-out", "out.pdf");
+        Assert.Equal(0, code);
+        var reader = new PdfReader(Path.Combine(dir, "out.pdf"));
+        Assert.Equal((450f, 600f), (reader.GetPageSize(1).Width, reader.GetPageSize(1).Height));
+        Assert.Equal("T", reader.Info["Title"]);
+        Assert.StartsWith("%PDF", Cmd.Run(dir, Path.Combine(dir, "a#b.html"), "800").Out);
+    }
+
+    [Fact]
+    public void LongHtmlGivesSeveralPages()
+    {
+        var dir = Cmd.Folder(("in.html", "<body>" + string.Concat(System.Linq.Enumerable.Repeat("<p>Lorem ipsum dolor sit amet.</p>", 200)) + "</body>"));
+        var (code, output, _) = Cmd.Run(dir, "in.html", "800", "-printpagenum", "-out", "out.pdf");
+        Assert.Equal(0, code);
+        Assert.Equal(new PdfReader(Path.Combine(dir, "out.pdf")).NumberOfPages.ToString(), output.Trim());
+        Assert.True(int.Parse(output) > 1);
+    }
+
+    [Theory]
+    [InlineData("source URL is missing")]
+    [InlineData("HTML width parameter is missing", "in.html")]
+    [InlineData("unknown parameter: -foo", "in.html", "800", "-foo")]
+    public void UsageErrorsPrintMessageAndUsage(string message, params string[] args)
+    {
+        var (code, output, err) = Cmd.Run(Cmd.Folder(), args);
+        Assert.Equal(1, code);
+        Assert.StartsWith(message + "\n", output);
+        Assert.Contains("Usage 1: pd4cmd", output);
+        Assert.Empty(err);
+    }
+
+    [Fact]
+    public void GuiSaysTheConverterIsNotInstalled()
+    {
+        var (code, output, _) = Cmd.Run(Cmd.Folder(), "-gui");
+        Assert.Equal(0, code);
+        Assert.Contains("is not installed", output);
+    }
+}
