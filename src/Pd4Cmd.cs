@@ -868,7 +868,7 @@ public sealed class Pd4Cmd
                         }
                         break;
                     case "-watermark":
-                        watermark = Argument("invalid parameter: watermark definition is missing (Example: -watermark " + '\'' + "http://static.example/i/watermark.png,10,10,200,15,50" + '\'' + " or -bgimage " + '\'' + "file:/resources/images/watermark.png,10,10,200,15,50" + '\'' + ")", args, ref i, usage);
+                        watermark = Argument("invalid parameter: watermark definition is missing (Example: -watermark " + '\'' + "http://static.example/i/watermark.png,10,10,200,15,50" + '\'' + " or -watermark " + '\'' + "file:/resources/images/watermark.png,10,10,200,15,50" + '\'' + ")", args, ref i, usage);
                         if (watermark is null)
                         {
                             return 1;
@@ -948,17 +948,16 @@ public sealed class Pd4Cmd
                         break;
                     }
                     case "-cookie":
-                        // Here i is first moved onto the name. "++i + 1 == Length" then fails when
-                        // the value is missing. With the name as the last argument, the name
-                        // itself is still present, so the check is correct.
-                        if (++i + 1 == args.Length)
+                        // Here i is first moved onto the name; the check fails when the name or
+                        // the value is missing.
+                        if (++i + 1 >= args.Length)
                         {
                             return Failure("invalid parameter: incomplete cookie data  (Example: -cookie JSESSIONID " + '\'' + "9034657927465;path=/" + '\'' + ")", usage);
                         }
                         (cookies ??= new())[args[i]] = args[++i];
                         break;
                     case "-merge":
-                        if (++i + 1 == args.Length)
+                        if (++i + 1 >= args.Length)
                         {
                             return Failure("invalid parameter: incomplete merge specification  (Example: -merge /path/to/frontpage.pdf before)", usage);
                         }
@@ -1004,9 +1003,9 @@ public sealed class Pd4Cmd
                         }
                         break;
                     case "-param":
-                        if (++i + 1 == args.Length)
+                        if (++i + 1 >= args.Length)
                         {
-                            return Failure("invalid parameter: incomplete cookie data  (Example: -param pd4ml.basic.authentication " + '\'' + "user:password" + '\'' + ")", usage);
+                            return Failure("invalid parameter: incomplete param data  (Example: -param pd4ml.basic.authentication " + '\'' + "user:password" + '\'' + ")", usage);
                         }
                         (dynParams ??= new())[args[i]] = args[++i];
                         break;
@@ -1017,10 +1016,10 @@ public sealed class Pd4Cmd
                         {
                             return 1;
                         }
-                        // int.Parse throws here on a value that is not a number. The exception
-                        // escapes Main before its catch-all, so this path ends the run with an
-                        // unhandled exception.
-                        permissions = int.Parse(arg2, CultureInfo.InvariantCulture);
+                        if (!int.TryParse(arg2, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out permissions))
+                        {
+                            return Failure("invalid parameter: permissions '" + arg2 + "' is not a number", usage);
+                        }
                         break;
                     }
                     case "-threads":
@@ -1030,7 +1029,10 @@ public sealed class Pd4Cmd
                         {
                             return 1;
                         }
-                        threads = int.Parse(arg2, CultureInfo.InvariantCulture);
+                        if (!int.TryParse(arg2, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out threads))
+                        {
+                            return Failure("invalid parameter: size of thread pool '" + arg2 + "' is not a number", usage);
+                        }
                         break;
                     }
                     case "-bookmarks":
@@ -1055,7 +1057,7 @@ public sealed class Pd4Cmd
                         }
                         break;
                     case "-insets":
-                        insets = Argument("invalid parameter: missing insets (for exampe: -insets 5,10,5,5mm)", args, ref i, usage);
+                        insets = Argument("invalid parameter: missing insets (for exampe: -insets 5,10,5,5,mm)", args, ref i, usage);
                         if (insets is null)
                         {
                             return 1;
@@ -1175,7 +1177,10 @@ public sealed class Pd4Cmd
                             }
                             else if (!toolsMode && width == -1)
                             {
-                                width = int.Parse(arg, CultureInfo.InvariantCulture);
+                                if (!int.TryParse(arg, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out width))
+                                {
+                                    return Failure("invalid parameter: HTML width '" + arg + "' is not a number", usage);
+                                }
                             }
                             else if (!toolsMode && !formatSet)
                             {

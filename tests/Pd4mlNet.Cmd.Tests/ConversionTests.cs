@@ -48,11 +48,19 @@ public class ConversionTests
     [InlineData("source URL is missing")]
     [InlineData("HTML width parameter is missing", "in.html")]
     [InlineData("unknown parameter: -foo", "in.html", "800", "-foo")]
+    [InlineData("incomplete cookie data", "in.html", "800", "-cookie")]
+    [InlineData("incomplete merge specification", "in.html", "800", "-merge")]
+    [InlineData("incomplete param data", "in.html", "800", "-param")]
+    [InlineData("permissions 'abc' is not a number", "in.html", "800", "-permissions", "abc")]
+    [InlineData("size of thread pool 'abc' is not a number", "in.html", "800", "-threads", "abc")]
+    [InlineData("HTML width 'abc' is not a number", "in.html", "abc")]
+    [InlineData("or -watermark 'file:", "in.html", "800", "-watermark")]
+    [InlineData("(for exampe: -insets 5,10,5,5,mm)", "in.html", "800", "-insets")]
     public void UsageErrorsPrintMessageAndUsage(string message, params string[] args)
     {
         var (code, output, err) = Cmd.Run(Cmd.Folder(), args);
         Assert.Equal(1, code);
-        Assert.StartsWith(message + "\n", output);
+        Assert.Contains(message, output.Split('\n')[0]);
         Assert.Contains("Usage 1: pd4cmd", output);
         Assert.Empty(err);
     }
