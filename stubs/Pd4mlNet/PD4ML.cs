@@ -358,7 +358,10 @@ public class PD4ML
         {
             if (selector.StartsWith('.'))
             {
-                styles.LoadStyle(selector[1..], "style", declarations);
+                // As attributes, so that a tag rule's style does not replace them.
+                var attributes = new NullValueDictionary<string, string> { ["style"] = declarations };
+                FactoryProperties.InsertStyle(attributes);
+                styles.LoadStyle(selector[1..], attributes);
             }
             else
             {
