@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using iTextSharp.text.pdf;
+using Xunit;
 
 namespace Pd4mlNet.Cmd.Tests;
 
@@ -42,6 +44,22 @@ internal static class Cmd
         }
         return dir;
     }
+
+    /// <summary>A 1x1 red PNG.</summary>
+    internal static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+
+    /// <summary>Converts html into dir/name with the program's own conversion; the reader of the result.</summary>
+    internal static PdfReader Pdf(string dir, string name, string html, params string[] options)
+    {
+        File.WriteAllText(Path.Combine(dir, name + ".html"), html);
+        var (code, _, err) = Run(dir, [name + ".html", "800", .. options, "-out", name]);
+        Assert.True(code == 0, err);
+        return new PdfReader(Path.Combine(dir, name));
+    }
+
+    internal static string Paragraphs(int count) =>
+        "<body>" + string.Concat(Enumerable.Range(1, count).Select(n => "<p>Paragraph " + n + " lorem ipsum dolor sit amet.</p>")) + "</body>";
 
     internal static string PageText(PdfReader reader, int page) => Encoding.Latin1.GetString(reader.GetPageContent(page));
 }
