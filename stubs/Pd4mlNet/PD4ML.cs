@@ -68,7 +68,12 @@ public class PD4ML
 
     static PD4ML() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-    public PD4ML(int logLevel) => this.logLevel = logLevel;
+    public PD4ML(int logLevel)
+    {
+        this.logLevel = logLevel;
+        // HtmlWorker's own heading sizes come out smaller than the text.
+        AddStyle("h1 {font-size: 24pt} h2 {font-size: 18pt} h3 {font-size: 14pt} h4 {font-size: 12pt} h5 {font-size: 10pt} h6 {font-size: 8pt}", false);
+    }
 
     public void SetLogLevel(int level) => logLevel = level;
 
