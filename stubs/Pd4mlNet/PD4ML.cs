@@ -40,7 +40,7 @@ namespace Pd4mlNet.Engine;
 public class PD4ML
 {
     private const string AuthenticationParam = "pd4ml.basic.authentication";
-    private const string HeadingMark = "pd4ml-heading";
+    private const string HeadingMark = "outline-heading";
 
     private static readonly RegexOptions Html = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
