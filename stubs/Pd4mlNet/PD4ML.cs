@@ -3,8 +3,8 @@
 // (HtmlWorker, PdfWriter, a second pass with PdfStamper and PdfCopy), RTF: its RtfWriter2, DOCX:
 // DocumentFormat.OpenXml, PNG: PDFtoImage, TIFF: BitMiracle.LibTiff.NET.
 // Kept in fields but not acted on, as no served package does: kerning, ligatures, forms, adjust
-// width, fit page, thread count, error policy, layout engine; likewise the WMF flag of WriteRTF
-// and the angle of SetWatermark.
+// width, fit page, thread count, error policy, layout engine, the watermark's angle. Not acted on
+// either: the WMF flag of WriteRTF and the two flags of SetWatermark (laid over the content).
 using System;
 using System.Collections.Generic;
 using System.IO;
