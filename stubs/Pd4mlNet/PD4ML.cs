@@ -298,7 +298,10 @@ public class PD4ML
     private Document NewDocument() =>
         new(new Rectangle(pageSize.Width, pageSize.Height), margins.Left, margins.Right, margins.Top, margins.Bottom);
 
-    internal byte[] Fetch(URL url)
+    private byte[] Fetch(URL url) => Fetch(url, cookies, parameters.GetValueOrDefault(AuthenticationParam));
+
+    /// <summary>A file: URL's file, or an http(s) fetch with the cookies and basic authentication.</summary>
+    internal static byte[] Fetch(URL url, Dictionary<string, string> cookies, string? credentials)
     {
         if (url.Protocol == "file")
         {
@@ -314,7 +317,7 @@ public class PD4ML
         {
             request.Headers.Add("Cookie", string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value.Split(';')[0])));
         }
-        if (parameters.TryGetValue(AuthenticationParam, out var credentials))
+        if (credentials is not null)
         {
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
         }

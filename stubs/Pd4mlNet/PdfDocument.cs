@@ -31,7 +31,7 @@ public sealed class PdfDocument(URL url, string? password)
     }
 
     /// <summary>Reads the document at the URL with the password, or none when it is null.</summary>
-    public void Read() => Reload(new PD4ML(0).Fetch(url));
+    public void Read() => Reload(PD4ML.Fetch(url, new(), null));
 
     private void Reload(byte[] pdf) => reader = new PdfReader(pdf, password is null ? null : Encoding.UTF8.GetBytes(password));
 
