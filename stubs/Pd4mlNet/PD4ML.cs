@@ -64,6 +64,7 @@ public class PD4ML
     private (PdfDocument Source, int From, int To, bool Append)? merge;
     private string? html;
     private URL? baseUrl;
+    private Image? backgroundImage, watermarkImage;
     private readonly Dictionary<string, object?> renderInfo = new();
 
     static PD4ML() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -466,7 +467,7 @@ public class PD4ML
         var reader = new PdfReader(buffer.ToArray());
         if (range is not null)
         {
-            reader.SelectPages(Enumerable.Range(1, reader.NumberOfPages).Where(p => PageScope.Contains(range, p)).ToList());
+            reader.SelectPages(PageScope.Select(range, reader.NumberOfPages));
         }
         var (first, count) = (1, reader.NumberOfPages);
         if (merge is var (source, from, to, append))
@@ -549,7 +550,7 @@ public class PD4ML
             }
             else
             {
-                var image = LoadImage(Regex.Match(background, "src=\"([^\"]*)\"").Groups[1].Value);
+                var image = backgroundImage ??= LoadImage(Regex.Match(background, "src=\"([^\"]*)\"").Groups[1].Value);
                 image.ScaleAbsolute(box.Width, box.Height);
                 image.SetAbsolutePosition(0, 0);
                 under.AddImage(image);
@@ -557,7 +558,7 @@ public class PD4ML
         }
         if (watermark is not null && PageScope.Contains(watermarkPages, page))
         {
-            var image = LoadImage(Regex.Match(watermark, "src=\"([^\"]*)\"").Groups[1].Value);
+            var image = watermarkImage ??= LoadImage(Regex.Match(watermark, "src=\"([^\"]*)\"").Groups[1].Value);
             var width = float.Parse(Regex.Match(watermark, "width=\"(\\d+)\"").Groups[1].Value) * watermarkScale;
             var height = float.Parse(Regex.Match(watermark, "height=\"(\\d+)\"").Groups[1].Value) * watermarkScale;
             image.ScaleAbsolute(width, height);
@@ -628,6 +629,9 @@ public class PD4ML
 /// <summary>The stand-in's own parser of page scopes: "3", "2-6", "7+", "odd", "even", comma separated; empty or null is every page.</summary>
 internal static class PageScope
 {
+    /// <summary>The pages of 1..count that the scope holds.</summary>
+    internal static List<int> Select(string? scope, int count) => Enumerable.Range(1, count).Where(p => Contains(scope, p)).ToList();
+
     internal static bool Contains(string? scope, int page)
     {
         if (string.IsNullOrWhiteSpace(scope))

@@ -61,8 +61,8 @@ public sealed class PdfDocument(URL url, string? password)
     /// <summary>The n-th chosen page of this document takes the n-th chosen stamp page, cycling.</summary>
     private void Lay(PdfDocument stamp, string? srcScope, string? destScope, int opacity, bool under)
     {
-        var targets = Enumerable.Range(1, Reader.NumberOfPages).Where(p => PageScope.Contains(destScope, p)).ToList();
-        var stamps = Enumerable.Range(1, stamp.Reader.NumberOfPages).Where(p => PageScope.Contains(srcScope, p)).ToList();
+        var targets = PageScope.Select(destScope, Reader.NumberOfPages);
+        var stamps = PageScope.Select(srcScope, stamp.Reader.NumberOfPages);
         Reload(Stamp(Reader, null, -1, stamper =>
         {
             for (var n = 0; n < targets.Count && stamps.Count > 0; n++)
