@@ -542,8 +542,13 @@ public sealed class Pd4Cmd
                 }
                 else if (@in!.StartsWith("file://", StringComparison.Ordinal))
                 {
-                    // Reduce the "file://" prefix to "file:".
+                    // Reduce the "file://" prefix to "file:" and read again.
                     @in = "file:" + @in[7..];
+                    pd4.ReadHTML(new URL(@in));
+                }
+                else
+                {
+                    throw;
                 }
             }
         }
@@ -1377,11 +1382,10 @@ public sealed class Pd4Cmd
             TempFiles.Add(attachment);
             result.Append(new Pd4mlNet.Java.Io.File(attachment).ToURI().ToString());
             result.Append("</tmpfilereference>");
-            // The copy of the input resumes right after the closing tag. The next search starts
-            // one character further on, which cannot skip a tag because one cannot begin inside
-            // "</filedata>".
+            // The copy of the input resumes right after the closing tag, and so does the search
+            // for the next tag.
             lastend = end + "</filedata>".Length;
-            index = body.IndexOf("<filedata", lastend + 1, StringComparison.Ordinal);
+            index = body.IndexOf("<filedata", lastend, StringComparison.Ordinal);
         }
         result.Append(body, lastend, body.Length - lastend);
         return result.ToString();
