@@ -45,6 +45,8 @@ internal static class Cmd
         return dir;
     }
 
+    internal const string TwoParagraphs = "<html><head><title>Two</title></head><body><p>First paragraph.</p><p>Second paragraph.</p></body></html>";
+
     /// <summary>A 1x1 red PNG.</summary>
     internal static readonly byte[] Png = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");

@@ -6,12 +6,10 @@ namespace Pd4mlNet.Cmd.Tests;
 
 public class ConversionTests
 {
-    private const string TwoParagraphs = "<html><head><title>Two</title></head><body><p>First paragraph.</p><p>Second paragraph.</p></body></html>";
-
     [Fact]
     public void ConvertsHtmlToPdfWithPageSizeOrientationAndInfo()
     {
-        var dir = Cmd.Folder(("in.html", TwoParagraphs));
+        var dir = Cmd.Folder(("in.html", Cmd.TwoParagraphs));
         var (code, output, _) = Cmd.Run(dir, "in.html", "800", "A4", "-orientation", "LANDSCAPE", "-insets", "10,10,10,10,mm",
             "-author", "Ann", "-printpagenum", "-printauthor", "-printtitle", "-out", "out.pdf");
         Assert.Equal(0, code);
@@ -25,8 +23,8 @@ public class ConversionTests
     [Fact]
     public void PixelFormatTitleOverrideAndStandardOutput()
     {
-        var dir = Cmd.Folder(("a#b.html", TwoParagraphs));
-        var (code, output, _) = Cmd.Run(dir, "a#b.html", "800", "600x800", "-title", "T", "-out", "out.pdf");
+        var dir = Cmd.Folder(("a#b.html", Cmd.TwoParagraphs));
+        var (code, _, _) = Cmd.Run(dir, "a#b.html", "800", "600x800", "-title", "T", "-out", "out.pdf");
         Assert.Equal(0, code);
         var reader = new PdfReader(Path.Combine(dir, "out.pdf"));
         Assert.Equal((450f, 600f), (reader.GetPageSize(1).Width, reader.GetPageSize(1).Height));
@@ -37,7 +35,7 @@ public class ConversionTests
     [Fact]
     public void LongHtmlGivesSeveralPages()
     {
-        var dir = Cmd.Folder(("in.html", "<body>" + string.Concat(System.Linq.Enumerable.Repeat("<p>Lorem ipsum dolor sit amet.</p>", 200)) + "</body>"));
+        var dir = Cmd.Folder(("in.html", Cmd.Paragraphs(200)));
         var (code, output, _) = Cmd.Run(dir, "in.html", "800", "-printpagenum", "-out", "out.pdf");
         Assert.Equal(0, code);
         Assert.Equal(new PdfReader(Path.Combine(dir, "out.pdf")).NumberOfPages.ToString(), output.Trim());

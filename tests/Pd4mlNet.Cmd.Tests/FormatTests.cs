@@ -10,8 +10,6 @@ namespace Pd4mlNet.Cmd.Tests;
 
 public class FormatTests
 {
-    private const string Page = "<html><head><title>Two</title></head><body><p>First paragraph.</p><p>Second paragraph.</p></body></html>";
-
     private static string Xmp(PdfReader reader) => Encoding.UTF8.GetString(reader.Metadata);
 
     [Fact]
@@ -20,7 +18,7 @@ public class FormatTests
         var dir = Cmd.Folder();
         foreach (var option in new[] { new[] { "-outformat", "pdfa" }, new[] { "-pdfa" } })
         {
-            var reader = Cmd.Pdf(dir, "a.pdf", Page, option);
+            var reader = Cmd.Pdf(dir, "a.pdf", Cmd.TwoParagraphs, option);
             Assert.Contains("<pdfaid:part>1</pdfaid:part>", Xmp(reader));
             Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", Xmp(reader));
             var pdf = Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(dir, "a.pdf")));
@@ -33,17 +31,17 @@ public class FormatTests
     public void PdfUAAndCombinedSpecs()
     {
         var dir = Cmd.Folder();
-        var ua = Cmd.Pdf(dir, "ua.pdf", Page, "-outformat", "pdfua");
+        var ua = Cmd.Pdf(dir, "ua.pdf", Cmd.TwoParagraphs, "-outformat", "pdfua");
         Assert.Contains("<pdfuaid:part>1</pdfuaid:part>", Xmp(ua));
         Assert.True(ua.Catalog.Contains(PdfName.Markinfo));
         Assert.Equal(PdfBoolean.Pdftrue, ua.Catalog.GetAsDict(PdfName.Viewerpreferences).Get(PdfName.Displaydoctitle));
-        var combined = Cmd.Pdf(dir, "c.pdf", Page, "-outformat", "PDF1.7ext8 PDF/A-3a PDF/UA-1");
+        var combined = Cmd.Pdf(dir, "c.pdf", Cmd.TwoParagraphs, "-outformat", "PDF1.7ext8 PDF/A-3a PDF/UA-1");
         Assert.Equal('7', combined.PdfVersion);
         Assert.Equal(8, combined.Catalog.GetAsDict(PdfName.Extensions).GetAsDict(PdfName.Adbe).GetAsNumber(PdfName.Extensionlevel).IntValue);
         Assert.Contains("<pdfaid:part>3</pdfaid:part>", Xmp(combined));
         Assert.Contains("<pdfaid:conformance>A</pdfaid:conformance>", Xmp(combined));
         Assert.Contains("<pdfuaid:part>1</pdfuaid:part>", Xmp(combined));
-        Assert.Null(Cmd.Pdf(dir, "p.pdf", Page, "-outformat", "PDFbogus").Metadata);
+        Assert.Null(Cmd.Pdf(dir, "p.pdf", Cmd.TwoParagraphs, "-outformat", "PDFbogus").Metadata);
         var (code, _, err) = Cmd.Run(dir, "p.pdf.html", "800", "-outformat", "xyz", "-out", "x.pdf");
         Assert.Equal((1, "unknown output format: xyz"), (code, err.Trim()));
     }
@@ -51,7 +49,7 @@ public class FormatTests
     [Fact]
     public void RtfAndDocx()
     {
-        var dir = Cmd.Folder(("in.html", Page));
+        var dir = Cmd.Folder(("in.html", Cmd.TwoParagraphs));
         Assert.Equal(0, Cmd.Run(dir, "in.html", "800", "LETTER", "-outformat", "rtfwmf", "-out", "out.rtf").Code);
         var rtf = File.ReadAllText(Path.Combine(dir, "out.rtf"));
         Assert.StartsWith("{\\rtf1", rtf);
