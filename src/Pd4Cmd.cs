@@ -249,7 +249,7 @@ public sealed class Pd4Cmd
         }
         // Everything from here on is conversion mode. The XML transform, when requested, has
         // already produced the HTML string in xml.
-        var pd4 = new PD4ML((int)debug);
+        var pd4 = new PD4ML(debug);
         if ("v42".Equals(engine, StringComparison.Ordinal))
         {
             pd4.UseHtmlRenderer(LayoutEngine.RenderPdf);
@@ -398,16 +398,12 @@ public sealed class Pd4Cmd
             var dp = new Pd4mlNet.Java.Util.HashMap<string, string>();
             foreach (var (key, value) in dynParams)
             {
-                var k = key;
-                var v = value;
-                dp.Put(k, v);
+                dp.Put(key, value);
             }
             pd4.SetDynamicData(dp);
             foreach (var (name, value) in dynParams)
             {
-                var n = name;
-                var v = value;
-                pd4.SetParam(n, v);
+                pd4.SetParam(name, value);
             }
         }
         if (encoding is not null)
@@ -435,9 +431,7 @@ public sealed class Pd4Cmd
         {
             foreach (var (name, value) in cookies)
             {
-                var c = name;
-                var v = value;
-                pd4.SetCookie(c, v);
+                pd4.SetCookie(name, value);
             }
         }
         if (multicolumn is not null)
@@ -521,7 +515,7 @@ public sealed class Pd4Cmd
         {
             pd4.SetPageHeader(header, -1);
         }
-        pd4.SetLogLevel((int)debug);
+        pd4.SetLogLevel(debug);
         if (xml is not null)
         {
             pd4.ReadHTML(new ByteArrayInputStream((sbyte[])(object)Encoding.UTF8.GetBytes(xml)));
@@ -724,7 +718,7 @@ public sealed class Pd4Cmd
             Console.WriteLine("-gui: PD4ML Converter (Pd4mlNet.Browser, Windows) is not installed next to this tool");
             return;
         }
-        ProcessStartInfo psi = new ProcessStartInfo(exe)
+        var psi = new ProcessStartInfo(exe)
         {
             UseShellExecute = false,
             WorkingDirectory = Environment.CurrentDirectory,
@@ -1492,7 +1486,7 @@ public sealed class Pd4Cmd
                 writerSettings.IndentChars = "   ";
                 using (var xw = System.Xml.XmlWriter.Create(buffer, writerSettings))
                 {
-                    transformer.Transform(reader, (System.Xml.Xsl.XsltArgumentList?)null, xw);
+                    transformer.Transform(reader, null, xw);
                 }
             }
             if (debug > 3)
