@@ -778,65 +778,65 @@ public sealed class Pd4Cmd
                 }
                 xsl = "notesdefault".Equals(args[i]) ? DefaultNotesXsl : args[i];
             }
-            else if (EqualsI("-gui", ref arg))
+            else if (EqualsI("-gui", arg))
             {
                 runGui = true;
             }
-            else if (EqualsI("-usetmpfiles", ref arg))
+            else if (EqualsI("-usetmpfiles", arg))
             {
                 dontPassAttachmentsToXalan = true;
             }
-            else if (EqualsI("-dumphtml", ref arg))
+            else if (EqualsI("-dumphtml", arg))
             {
                 dumpHtml = true;
             }
-            else if (EqualsI("-tools", ref arg))
+            else if (EqualsI("-tools", arg))
             {
                 toolsMode = true;
             }
-            else if (EqualsI("-printpermissions", ref arg))
+            else if (EqualsI("-printpermissions", arg))
             {
                 printPermissions = true;
             }
-            else if (EqualsI("-printauthor", ref arg))
+            else if (EqualsI("-printauthor", arg))
             {
                 printAuthor = true;
             }
-            else if (EqualsI("-printtitle", ref arg))
+            else if (EqualsI("-printtitle", arg))
             {
                 printTitle = true;
             }
-            else if (EqualsI("-printpagenum", ref arg))
+            else if (EqualsI("-printpagenum", arg))
             {
                 printPagenum = true;
             }
-            else if (EqualsI("-pdfforms", ref arg))
+            else if (EqualsI("-pdfforms", arg))
             {
                 forms = true;
             }
-            else if (EqualsI("-adjustwidth", ref arg))
+            else if (EqualsI("-adjustwidth", arg))
             {
                 adjustWidth = true;
             }
-            else if (EqualsI("-fitapage", ref arg))
+            else if (EqualsI("-fitapage", arg))
             {
                 fitPage = true;
             }
-            else if (EqualsI("-fitandcenterpage", ref arg))
+            else if (EqualsI("-fitandcenterpage", arg))
             {
                 // -fitandcenterpage also sets fitPage, so both modes are applied in that order.
                 fitPage = true;
                 fitAndCenter = true;
             }
-            else if (EqualsI("-nohyperlinks", ref arg))
+            else if (EqualsI("-nohyperlinks", arg))
             {
                 hyperlinks = false;
             }
-            else if (EqualsI("-pdfa", ref arg))
+            else if (EqualsI("-pdfa", arg))
             {
                 pdfa = true;
             }
-            else if (EqualsI("-debug", ref arg) || EqualsI("-log", ref arg))
+            else if (EqualsI("-debug", arg) || EqualsI("-log", arg))
             {
                 if (++i == args.Length)
                 {
@@ -1131,15 +1131,15 @@ public sealed class Pd4Cmd
                         }
                         break;
                     default:
-                        if (EqualsI("-ttfrefsonly", ref arg))
+                        if (EqualsI("-ttfrefsonly", arg))
                         {
                             embedTTF = false;
                         }
-                        else if (EqualsI("-kerning", ref arg))
+                        else if (EqualsI("-kerning", arg))
                         {
                             kerning = true;
                         }
-                        else if (EqualsI("-ligatures", ref arg))
+                        else if (EqualsI("-ligatures", arg))
                         {
                             enableLigatures = true;
                         }
@@ -1597,7 +1597,7 @@ public sealed class Pd4Cmd
         return 1;
     }
 
-    private static bool EqualsI(string option, ref string arg) => option.Equals(arg, StringComparison.OrdinalIgnoreCase);
+    private static bool EqualsI(string option, string arg) => option.Equals(arg, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Moves i onto the option's value. When the value is missing, it prints the message and usage
