@@ -50,7 +50,7 @@ public sealed class Pd4Cmd
     private static bool printPermissions, printAuthor, printTitle, printPagenum;
 
     private static string? xsl;
-    private static bool dontPassAttachmentsToXalan, dumpHtml, runGui;
+    private static bool dontPassAttachmentsToXslt, dumpHtml, runGui;
     private static string? engine;
     private static bool failed;
     private static readonly List<string> TempFiles = new();
@@ -263,14 +263,14 @@ public sealed class Pd4Cmd
             // Insets need exactly five parts: "5,10,5,5mm" fails because "5mm" does not parse as
             // an int. The intended form is "5,10,5,5,mm". Any unit other than "mm" is taken as
             // points.
-            var x = Tokens(insets, ',');
+            var parts = Tokens(insets, ',');
             try
             {
-                var top = int.Parse(x[0], CultureInfo.InvariantCulture);
-                var left = int.Parse(x[1], CultureInfo.InvariantCulture);
-                var bottom = int.Parse(x[2], CultureInfo.InvariantCulture);
-                var right = int.Parse(x[3], CultureInfo.InvariantCulture);
-                var unit = x[4];
+                var top = int.Parse(parts[0], CultureInfo.InvariantCulture);
+                var left = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                var bottom = int.Parse(parts[2], CultureInfo.InvariantCulture);
+                var right = int.Parse(parts[3], CultureInfo.InvariantCulture);
+                var unit = parts[4];
                 if ("mm".Equals(unit, StringComparison.OrdinalIgnoreCase))
                 {
                     pd4.SetPageMargins(new PageMargins(left, top, right, bottom, Units.Millimeters));
@@ -302,11 +302,11 @@ public sealed class Pd4Cmd
         }
         else
         {
-            var x = Tokens(format, 'x');
+            var parts = Tokens(format, 'x');
             try
             {
-                var w = int.Parse(x[0], CultureInfo.InvariantCulture);
-                var h = int.Parse(x[1], CultureInfo.InvariantCulture);
+                var w = int.Parse(parts[0], CultureInfo.InvariantCulture);
+                var h = int.Parse(parts[1], CultureInfo.InvariantCulture);
                 if (h < 1 || w < 1)
                 {
                     // This throw only leads into the catch below, so zero or negative sizes get
@@ -416,10 +416,10 @@ public sealed class Pd4Cmd
             {
                 // A style argument naming an existing file is added by URL; otherwise the argument
                 // itself is used as CSS text.
-                var exists = new Pd4mlNet.Java.Io.File(style);
-                if (exists.Exists())
+                var styleFile = new Pd4mlNet.Java.Io.File(style);
+                if (styleFile.Exists())
                 {
-                    pd4.AddStyle(exists.ToURI().ToURL(), true);
+                    pd4.AddStyle(styleFile.ToURI().ToURL(), true);
                 }
                 else
                 {
@@ -436,32 +436,32 @@ public sealed class Pd4Cmd
         }
         if (multicolumn is not null)
         {
-            var x = multicolumn;
+            var definition = multicolumn;
             // The format is "cols,gap[mm|pt]", for example "3,10mm" gives 3 columns with a 10 mm
             // gap. Without a unit, the gap is in points (mm=false). Only the last two characters
             // are checked as a unit.
-            var y = x.IndexOf(',');
+            var comma = definition.IndexOf(',');
             try
             {
-                if (y < 0)
+                if (comma < 0)
                 {
                     // An empty message is enough, because the catch replaces it with the full
                     // usage hint.
                     throw new Pd4CmdException("");
                 }
-                var cols = int.Parse(x.Substring(0, y), CultureInfo.InvariantCulture);
-                var unit = x[^2..];
+                var cols = int.Parse(definition.Substring(0, comma), CultureInfo.InvariantCulture);
+                var unit = definition[^2..];
                 var mm = false;
                 if ("mm".Equals(unit, StringComparison.OrdinalIgnoreCase))
                 {
                     mm = true;
-                    x = x[..^2];
+                    definition = definition[..^2];
                 }
                 if ("pt".Equals(unit, StringComparison.OrdinalIgnoreCase))
                 {
-                    x = x[..^2];
+                    definition = definition[..^2];
                 }
-                var gap = int.Parse(x[(y + 1)..], CultureInfo.InvariantCulture);
+                var gap = int.Parse(definition[(comma + 1)..], CultureInfo.InvariantCulture);
                 pd4.GenerateMulticolumn(cols, gap, mm);
             }
             catch (Exception)
@@ -489,15 +489,15 @@ public sealed class Pd4Cmd
         }
         if (watermark is not null && watermark.Trim().Length > 0)
         {
-            var x = Tokens(watermark, ',');
+            var parts = Tokens(watermark, ',');
             try
             {
-                var url = x[0];
-                var wx = int.Parse(x[1], CultureInfo.InvariantCulture);
-                var wy = int.Parse(x[2], CultureInfo.InvariantCulture);
-                var w = int.Parse(x[3], CultureInfo.InvariantCulture);
-                var h = int.Parse(x[4], CultureInfo.InvariantCulture);
-                var opacity = int.Parse(x[5], CultureInfo.InvariantCulture);
+                var url = parts[0];
+                var wx = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                var wy = int.Parse(parts[2], CultureInfo.InvariantCulture);
+                var w = int.Parse(parts[3], CultureInfo.InvariantCulture);
+                var h = int.Parse(parts[4], CultureInfo.InvariantCulture);
+                var opacity = int.Parse(parts[5], CultureInfo.InvariantCulture);
                 // Opacity is given as 0-255 and clamped, then scaled to 0..1. For example, 50
                 // becomes about 0.196. The watermark applies from page 1 onward ("1+").
                 pd4.SetWatermark("<img src=\"" + url + "\" width=\"" + w + "\" height=\"" + h + "\">", wx, wy, Math.Clamp(opacity, 0, 255) / 255f, 0f, 1f, true, true, "1+");
@@ -784,7 +784,7 @@ public sealed class Pd4Cmd
             }
             else if (EqualsI("-usetmpfiles", arg))
             {
-                dontPassAttachmentsToXalan = true;
+                dontPassAttachmentsToXslt = true;
             }
             else if (EqualsI("-dumphtml", arg))
             {
@@ -1010,27 +1010,27 @@ public sealed class Pd4Cmd
                         break;
                     case "-permissions":
                     {
-                        var arg2 = Argument("invalid parameter: missing permissions number (a sum of single permission codes)", args, ref i, usage);
-                        if (arg2 is null)
+                        var value = Argument("invalid parameter: missing permissions number (a sum of single permission codes)", args, ref i, usage);
+                        if (value is null)
                         {
                             return 1;
                         }
-                        if (!int.TryParse(arg2, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out permissions))
+                        if (!int.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out permissions))
                         {
-                            return Failure("invalid parameter: permissions '" + arg2 + "' is not a number", usage);
+                            return Failure("invalid parameter: permissions '" + value + "' is not a number", usage);
                         }
                         break;
                     }
                     case "-threads":
                     {
-                        var arg2 = Argument("invalid parameter: size of thread pool missing", args, ref i, usage);
-                        if (arg2 is null)
+                        var value = Argument("invalid parameter: size of thread pool missing", args, ref i, usage);
+                        if (value is null)
                         {
                             return 1;
                         }
-                        if (!int.TryParse(arg2, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out threads))
+                        if (!int.TryParse(value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out threads))
                         {
-                            return Failure("invalid parameter: size of thread pool '" + arg2 + "' is not a number", usage);
+                            return Failure("invalid parameter: size of thread pool '" + value + "' is not a number", usage);
                         }
                         break;
                     }
@@ -1265,8 +1265,8 @@ public sealed class Pd4Cmd
             return true;
         }
         var result = false;
-        var tokenizer = Tokens(pageScope, ','); // e.g. "2-6,8-9" or "1,4-6,8,12-"
-        foreach (var raw in tokenizer)
+        var tokens = Tokens(pageScope, ','); // e.g. "2-6,8-9" or "1,4-6,8,12-"
+        foreach (var raw in tokens)
         {
             var token = raw.Trim();
             if (token.Length == 0)
@@ -1437,7 +1437,7 @@ public sealed class Pd4Cmd
                 Console.WriteLine("FATAL: Cannot read " + xsl);
                 return null;
             }
-            if (dontPassAttachmentsToXalan)
+            if (dontPassAttachmentsToXslt)
             {
                 var t0 = Stopwatch.StartNew();
                 if (debug > 3)
