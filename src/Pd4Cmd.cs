@@ -205,7 +205,7 @@ public sealed class Pd4Cmd
             {
                 Console.WriteLine(JavaString(doc.GetTitle()));
             }
-            // Permissions is non-negative -1 here either because it was given on the command line
+            // Permissions is not -1 here either because it was given on the command line
             // or because a merge or overlay copied it. Either case forces a write, to stdout when
             // there is no -out.
             if (permissions != -1)
